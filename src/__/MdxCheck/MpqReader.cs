@@ -215,7 +215,7 @@ namespace MdxCheck
         {
             if (!Ok) return -1;
             uint h0 = Hash(name, 0), h1 = Hash(name, 1), h2 = Hash(name, 2);
-            uint mask = _hashCount - 1, index = h0 & mask, step = 1 + (h0 % (_hashCount - 1));
+            uint mask = _hashCount - 1, index = h0 & mask, step = 1;
             for (uint t = 0; t < _hashCount; t++)
             {
                 uint b = index * 4;
@@ -310,7 +310,7 @@ namespace MdxCheck
             if (raw == null) { err = "读块失败"; return null; }
             if (fsize > (1u << 29)) { err = "文件过大(" + fsize + ")"; return null; }
 
-            uint key = name != null ? Hash(name, 3) : 0;
+            uint key = name != null ? Hash(name.Substring(name.LastIndexOfAny(new[] { '\\', '/' }) + 1), 3) : 0;
             if (name != null && (flags & F_FIXKEY) != 0) key = (key + pos) ^ fsize;
 
             // —— 单块文件 ——
