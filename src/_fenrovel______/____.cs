@@ -368,7 +368,7 @@ namespace MdxCheck
             int nStock = 0, nStockOverride = 0;
             foreach (var a in assets)
             {
-                if (a.Unnamed) continue;
+                if (a.Unnamed || a.FromStock) continue;   // 反查到的块内容与游戏的一模一样，删了也不丢东西
                 if (a.State != AssetState.Unused) continue;
                 var kind = StockKind(a, stock);
                 if (kind == 0) continue;
