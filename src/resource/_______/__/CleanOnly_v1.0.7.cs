@@ -181,7 +181,7 @@ namespace MdxCheck
         }
 
         static string Rel(string root, string full)
-        { var s = full.Length > root.Length ? full.Substring(root.Length) : full; return s.TrimStart('\\', '/'); }
+        { var s = full.Length > root.Length ? full.Substring(root.Length) : full; return s.TrimStart('\\', '/').Replace('/', '\\'); }
 
         internal static string Fmt(long bytes)
         {
