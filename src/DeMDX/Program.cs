@@ -34,7 +34,7 @@ namespace MdxCheck
             Updater.CleanupOldFiles();
             if (Flag(args, "--check-update") || Flag(args, "--检查更新")) // 只给结论，不开界面
             {
-                AttachConsole(-1);
+                try { AttachConsole(-1); } catch { }
                 try { Console.SetOut(ConOut()); } catch { }
                 Environment.ExitCode = Updater.CheckInteractively(null);
                 return;
@@ -42,7 +42,7 @@ namespace MdxCheck
             string selfTest = UpdArg(args, "--更新自测");
             if (selfTest != null) // 本地自测
             {
-                AttachConsole(-1);
+                try { AttachConsole(-1); } catch { }
                 try { Console.SetOut(ConOut()); } catch { }
                 Environment.ExitCode = Updater.SelfTest(selfTest.Length == 0 ? null : selfTest,
                                                         Flag(args, "--apply"));
@@ -53,7 +53,7 @@ namespace MdxCheck
             string first = args[0];
             if (!first.StartsWith("-") && (File.Exists(first) || Directory.Exists(first)))
             { RunGui(first); return; }
-            AttachConsole(-1);
+            try { AttachConsole(-1); } catch { }
             try { Console.SetOut(ConOut()); } catch { }
             string mode = first.ToLowerInvariant();
             if (mode == "--scan")   { Environment.ExitCode = CmdScan(args);  return; }
@@ -160,7 +160,7 @@ namespace MdxCheck
         }
 
         /// <summary>读游戏自带素材索引：显式路径参数 > 配置项 stock > {程序目录}\stock.idx；没有就返回 null（反查不启用）。</summary>
-        private static StockIndex LoadStock(string p)
+        internal static StockIndex LoadStock(string p)
         {
             if (string.IsNullOrEmpty(p)) p = Cfg.Get("stock", System.IO.Path.Combine(Cfg.Dir, "stock.idx"));
             var s = StockIndex.Load(p);

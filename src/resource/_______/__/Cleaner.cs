@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace MdxCheck
 {
+    // 判定结果（顺序即导出 CSV 时的排序）
+    internal enum AssetState { Used, Weak, Whitelisted, Unnamed, Fixed, Encrypted, Unused }
+
     // =====================================================================
     //  资源条目
     // =====================================================================
