@@ -24,11 +24,9 @@ namespace MdxCheck
         // 内容指纹：大小 + 前 4KB
         public static string Key(long size, byte[] head) { return size + "|" + Sha1(head); }
 
-        static string Norm(string n) { return n.Replace('/', '\\').TrimStart('\\'); }
-
         void Add(string key, string name)
         {
-            name = Norm(name);
+            name = Scanner.NormalizePath(name);
             if (!_names.Add(name)) return;
             List<string> l;
             if (!_byKey.TryGetValue(key, out l)) { l = new List<string>(); _byKey[key] = l; }
@@ -86,6 +84,6 @@ namespace MdxCheck
             return _byKey.TryGetValue(Key(size, head4k), out l) ? l : null;
         }
 
-        public bool HasName(string name) { return !string.IsNullOrEmpty(name) && _names.Contains(Norm(name)); }
+        public bool HasName(string name) { return _names.Contains(Scanner.NormalizePath(name)); }
     }
 }
