@@ -22,13 +22,14 @@ namespace MdxCheck
         public uint Version;
         public bool Truncated;          // 有块超出了数据末尾
         public bool HasTexs;
+        public string Error = "";       // 不是 MDX 时的说明（此时 Truncated 也为真，调用方退回字节扫描）
         public List<Tex> Textures = new List<Tex>();
 
-        // 不是 MDX 就抛异常（调用方退回字节扫描）
+        // 不是 MDX（例如文本 .mdl）：返回空模型，Error 写明原因
         public static MdxModel Parse(byte[] b)
         {
             if (b == null || b.Length < 4 || Encoding.ASCII.GetString(b, 0, 4) != "MDLX")
-                throw new InvalidDataException("不是 MDX 模型（没有 MDLX 头）");
+                return new MdxModel { Truncated = true, Error = "不是 MDX 模型（没有 MDLX 头）" };
             var m = new MdxModel();
             int p = 4;
             while (p + 8 <= b.Length)
@@ -65,9 +66,8 @@ namespace MdxCheck
     {
         public static List<string> ReadTextures(byte[] b, out string info)
         {
-            MdxModel m;
-            try { m = MdxModel.Parse(b); }
-            catch (Exception e) { info = e.Message; return new List<string>(); }
+            var m = MdxModel.Parse(b);
+            if (m.Error.Length > 0) { info = m.Error; return new List<string>(); }
             var notes = new List<string>();
             if (!m.HasTexs) notes.Add("没有 TEXS 贴图表");
             if (m.Truncated) notes.Add("模型被截断，贴图表可能不全");
@@ -80,9 +80,8 @@ namespace MdxCheck
         public static byte[] Replace(byte[] data, Dictionary<string, string> map, out int n, out string note)
         {
             n = 0; note = "";
-            MdxModel m;
-            try { m = MdxModel.Parse(data); }
-            catch (Exception e) { note = e.Message; return null; }
+            var m = MdxModel.Parse(data);
+            if (m.Error.Length > 0) { note = m.Error; return null; }
             var dict = new Dictionary<string, string>(map, StringComparer.OrdinalIgnoreCase);
             var o = (byte[])data.Clone();
             foreach (var t in m.Textures)

@@ -13,11 +13,15 @@ namespace MapCleaner.Tests
         {
             var f = Path.Combine(MapMaker.Temp(), "hero.mdx");
             File.WriteAllBytes(f, MapMaker.Mdx("HeroModel", "Textures\\Hero.blp", "#2"));
-            string o;
-            Assert.Equal(0, Prog.Run(Prog.Install(), out o, "--mdxinfo", f));
+            string o, exe = Prog.Install();
+            Assert.Equal(0, Prog.Run(exe, out o, "--mdxinfo", f));
             Assert.Contains("内部名：HeroModel  版本 800", o);
             Assert.Contains("TEXS 贴图 1 张：（可替换贴图 1 张（ID 2））", o);
             Assert.Contains("    Textures\\Hero.blp", o);
+            // 文本 .mdl：不崩，给出说明
+            File.WriteAllText(f = Path.Combine(MapMaker.Temp(), "tree.mdl"), Mdl);
+            Assert.Equal(0, Prog.Run(exe, out o, "--mdxinfo", f));
+            Assert.Contains("TEXS 贴图 0 张：（不是 MDX 模型（没有 MDLX 头））", o);
         }
 
         [Fact]
@@ -54,11 +58,15 @@ namespace MapCleaner.Tests
             Assert.False(MdxModel.Parse(full).Truncated);
         }
 
+        const string Mdl = "Version {\n\tFormatVersion 800,\n}\nTextures 1 {\n\tBitmap {\n\t\tImage \"war3mapImported\\\\bark.blp\",\n\t}\n}\n";
+
         [Fact]
         public void ScanFollowsModelTextures()
         {
             var map = new MapMaker()
-                .Add("war3map.j", "call AddSpecialEffect(\"war3mapImported\\\\hero.mdx\",0,0)")
+                .Add("war3map.j", "call AddSpecialEffect(\"war3mapImported\\\\hero.mdx\",0,0)\ncall AddSpecialEffect(\"war3mapImported\\\\tree.mdl\",0,0)")
+                .Add("war3mapImported\\tree.mdl", Mdl)
+                .Add("war3mapImported\\bark.blp", MapMaker.Blp(4))
                 .Add("war3mapImported\\hero.mdx", MapMaker.Mdx("Hero", "war3mapImported\\skin.blp", "#1"))
                 .Add("war3mapImported\\skin.blp", MapMaker.Blp(1))
                 .Add("war3mapImported\\cape.blp", MapMaker.Blp(2))
@@ -71,6 +79,8 @@ namespace MapCleaner.Tests
             Assert.Contains("war3mapImported\\hero.mdx", by["war3mapimported\\skin.blp"].Refs, System.StringComparer.OrdinalIgnoreCase);
             Assert.Equal(AssetState.Used, by["war3mapimported\\cape.blp"].State);
             Assert.Equal(AssetState.Unused, by["war3mapimported\\spare.blp"].State);
+            Assert.Equal(AssetState.Used, by["war3mapimported\\bark.blp"].State);
+            Assert.Contains("war3mapImported\\tree.mdl", by["war3mapimported\\bark.blp"].Refs, System.StringComparer.OrdinalIgnoreCase);
             Assert.Equal("模型内部名：Lost", rep.Assets.Single(a => a.Unnamed).Hint);
         }
     }
