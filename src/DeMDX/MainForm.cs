@@ -142,13 +142,9 @@ namespace MdxCheck
             }
             else if (a.IsModel)
             {
-                try
-                {
-                    var m = MdxModel.Parse(d);
-                    InfoBox.Text = m.Error.Length > 0 ? a.Name + "：" + m.Error : "内部名：" + m.Name + Environment.NewLine + "贴图 " + m.Textures.Count + " 张：" + Environment.NewLine
-                        + string.Join(Environment.NewLine, m.Textures.Select(t => t.ReplaceableId != 0 ? "（可替换贴图 " + t.ReplaceableId + "）" : t.Path).ToArray());
-                }
-                catch (Exception e) { InfoBox.Text = a.Name + "：" + e.Message; }
+                var m = MdxModel.Parse(d);
+                InfoBox.Text = m.Error.Length > 0 ? a.Name + "：" + m.Error : "内部名：" + m.Name + Environment.NewLine + "贴图 " + m.Textures.Count + " 张：" + Environment.NewLine
+                    + string.Join(Environment.NewLine, m.Textures.Select(t => t.ReplaceableId != 0 ? "（可替换贴图 " + t.ReplaceableId + "）" : t.Path).ToArray());
             }
         }
 
