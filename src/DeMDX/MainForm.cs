@@ -93,7 +93,7 @@ namespace MdxCheck
         {
             string map = MapBox.Text.Trim();
             if (Busy || map.Length == 0) return;
-            Report = null; List.Items.Clear(); Preview.Image = null; InfoBox.Text = ""; LogBox.Clear();
+            Report = null; List.Items.Clear(); Preview.Image?.Dispose(); Preview.Image = null; InfoBox.Text = ""; LogBox.Clear();
             Summary.Text = "扫描中…";
             Log("扫描：" + map);
             var wl = Whitelist.Load(Cfg.WhitelistPath);
@@ -124,7 +124,7 @@ namespace MdxCheck
         {
             var a = Current;
             if (a == null || Report == null) return;
-            Preview.Image = null;
+            Preview.Image?.Dispose(); Preview.Image = null;
             byte[] d = null; string err = "";
             var ar = MpqArchive.Open(Report.MapPath);
             if (ar == null) { InfoBox.Text = "打不开地图包：" + MpqArchive.LastError; return; }

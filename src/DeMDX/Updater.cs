@@ -11,7 +11,7 @@ using System.Windows.Forms;
 namespace MdxCheck
 {
     /// <summary>
-    /// 自更新。更新源 = config.ini 的 update=（http 地址或本地路径），指向一份清单：
+    /// 自更新。更新源 = config.ini 的 update=（https 地址或本地路径；明文 http 只认本机地址），指向一份清单：
     ///   version=1.0.8
     ///   url=MapCleaner.exe      （相对清单所在位置，或完整地址）
     ///   sha1=新 exe 的 SHA-1
@@ -31,7 +31,11 @@ namespace MdxCheck
 
         public static void CleanupOldFiles() { try { if (File.Exists(OldFile)) File.Delete(OldFile); } catch { } }
 
-        static byte[] Fetch(Uri u) { using (var wc = new WebClient()) return wc.DownloadData(u); }
+        static byte[] Fetch(Uri u)
+        {
+            if (u.Scheme == Uri.UriSchemeHttp && !u.IsLoopback) throw new InvalidDataException("明文 http 不安全，更新源和下载地址要用 https 或本地路径：" + u);
+            using (var wc = new WebClient()) return wc.DownloadData(u);
+        }
 
         // 读清单；读不到 / 缺项抛异常
         static Manifest Load(string source)

@@ -450,7 +450,7 @@ namespace MdxCheck
             {
                 if (mag == "MDLX") return true;
                 // MDL 文本模型：头里有 Version
-                var s = Encoding.ASCII.GetString(h, 0, 16);
+                var s = Encoding.ASCII.GetString(h);
                 return s.IndexOf("Version", StringComparison.OrdinalIgnoreCase) >= 0;
             }
             if (mag == "BLP1" || mag == "BLP2" || mag == "DDS ") return true;
@@ -682,7 +682,7 @@ namespace MdxCheck
         private static IEnumerable<string> Variants(string n)
         {
             var l = n.ToLowerInvariant();
-            yield return l;
+            yield return n;                 // 原样大小写在前：查找不分大小写，命中时留住原名
             if (l.EndsWith(".mdl")) yield return l.Substring(0, l.Length - 4) + ".mdx";
             if (l.EndsWith(".mdx")) yield return l.Substring(0, l.Length - 4) + ".mdl";
             if (l.EndsWith(".tga")) { yield return l.Substring(0, l.Length - 4) + ".blp";
@@ -705,7 +705,8 @@ namespace MdxCheck
                 byte c = b[i];
                 if (c >= 32 && c < 127)
                 {
-                    if (sb.Length < 512) sb.Append((char)c);
+                    if (sb.Length >= 512 && !IsPathChar((char)c)) FlushRun(sb, res);   // 长段在非路径字符处切开，不丢字
+                    sb.Append((char)c);
                 }
                 else FlushRun(sb, res);
             }
@@ -724,7 +725,7 @@ namespace MdxCheck
         private static void ScanRunForPaths(string run, List<string> res)
         {
             string low = run.ToLowerInvariant();
-            int j = 0;
+            int j = 0, last = 0;                // last = 上一个命中的结尾，往回找路径时不越过它
             while (j < low.Length)
             {
                 int from = -1; string foundExt = null;
@@ -735,13 +736,13 @@ namespace MdxCheck
                 }
                 if (from < 0) break;
                 int p = from + foundExt.Length;
-                // 扩展名后面紧跟路径字符 = 误中 → 跳过并接着找
-                if (p < run.Length && IsPathChar(run[p])) { j = p; continue; }
+                // 扩展名后面紧跟路径字符（空格除外：空格隔开的是下一条路径）= 误中 → 跳过并接着找
+                if (p < run.Length && run[p] != ' ' && IsPathChar(run[p])) { j = p; continue; }
                 int s = from;
-                while (s > 0 && from - s < 200 && IsPathChar(run[s - 1])) s--;
+                while (s > last && from - s < 200 && IsPathChar(run[s - 1])) s--;
                 var cand = run.Substring(s, p - s).Trim();
                 if (cand.Length > foundExt.Length) res.Add(cand);
-                j = p;
+                j = last = p;
             }
         }
 

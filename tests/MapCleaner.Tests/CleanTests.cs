@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using MdxCheck;
 using Xunit;
 
@@ -58,6 +60,18 @@ namespace MapCleaner.Tests
             File.WriteAllLines(list, new[] { "# 注释 war3mapImported\\old2.blp", "\"war3mapImported/old1.blp\"" });
             Assert.Equal(0, Prog.Run(Prog.Install(), out o, "--clean", map, outp, "--delete", list, "--w2l", Prog.W2l));
             Assert.Equal(new[] { "war3map.j", "war3mapImported\\used.blp", "war3mapImported\\old2.blp" }, Names(outp));
+        }
+
+        [Fact]
+        public async Task CleanSurvivesW2lThatFillsItsErrorStream()
+        {
+            var dir = MapMaker.Temp();
+            var w2l = Path.Combine(dir, "w2l");
+            File.WriteAllText(w2l, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' e >&2\necho done\nexit 1\n");
+            Process.Start("chmod", "+x " + w2l).WaitForExit();
+            var run = Task.Run(() => Cleaner.Run(new CleanOptions { MapPath = MakeMap(dir), OutPath = Path.Combine(dir, "o.w3x"), W2lPath = w2l }));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(30000)));   // w2l 写满 stderr 时不能卡住
+            Assert.Equal("w2l 转 Lni 失败", (await run).Error);
         }
 
         [Fact]

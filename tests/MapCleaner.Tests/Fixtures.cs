@@ -13,16 +13,16 @@ using Xunit;
 
 namespace MapCleaner.Tests
 {
-    // 测试用 MPQ 写包器：v1 头、扇区 4096；文件原样存 / 加密 / bzip2 扇区；可不进 (listfile)（= 无名块）
+    // 测试用 MPQ 写包器：v1 头、扇区 4096；文件原样存 / 加密 / bzip2 扇区 / 给定存储字节和标志；可不进 (listfile)（= 无名块）
     internal sealed class MapMaker
     {
-        sealed class Entry { public string Name; public byte[] Data; public bool Encrypt, Bzip2, Listed; }
+        sealed class Entry { public string Name; public byte[] Data, Stored; public bool Encrypt, Bzip2, Listed; public uint Flags; }
         readonly List<Entry> _files = new List<Entry>();
         public int HashSize = 64;
 
-        public MapMaker Add(string name, byte[] data, bool encrypt = false, bool bzip2 = false, bool listed = true)
+        public MapMaker Add(string name, byte[] data, bool encrypt = false, bool bzip2 = false, bool listed = true, uint flags = 0, byte[] stored = null)
         {
-            _files.Add(new Entry { Name = name, Data = data, Encrypt = encrypt, Bzip2 = bzip2, Listed = listed });
+            _files.Add(new Entry { Name = name, Data = data, Encrypt = encrypt, Bzip2 = bzip2, Listed = listed, Flags = flags, Stored = stored });
             return this;
         }
         public MapMaker Add(string name, string text) { return Add(name, Encoding.UTF8.GetBytes(text)); }
@@ -88,8 +88,8 @@ namespace MapCleaner.Tests
             for (int i = 0; i < all.Count; i++)
             {
                 var f = all[i];
-                byte[] stored = f.Bzip2 ? Bz2Sectors(f.Data) : f.Data;
-                uint flags = 0x80000000u | (f.Bzip2 ? 0x200u : 0) | (f.Encrypt ? 0x10000u : 0);
+                byte[] stored = f.Stored ?? (f.Bzip2 ? Bz2Sectors(f.Data) : f.Data);
+                uint flags = 0x80000000u | f.Flags | (f.Bzip2 ? 0x200u : 0) | (f.Encrypt ? 0x10000u : 0);
                 if (f.Encrypt) stored = Encrypt(stored, MpqArchive.Hash(f.Name.Substring(f.Name.LastIndexOf('\\') + 1), 3));
                 block[i * 4] = (uint)(32 + body.Length); block[i * 4 + 1] = (uint)stored.Length;
                 block[i * 4 + 2] = (uint)f.Data.Length; block[i * 4 + 3] = flags;

@@ -58,6 +58,13 @@ namespace MapCleaner.Tests
             Assert.False(MdxModel.Parse(full).Truncated);
         }
 
+        [Fact]
+        public void ExtractPathsKeepsLongLinesAndSpaceSeparatedPaths()
+        {
+            var text = "call Preload(\"" + new string('x', 600) + "\") call X(\"war3mapImported\\\\late.blp\")\ncall Y(\"a\\one.blp a\\two.blp\")";
+            Assert.Equal(new[] { "war3mapImported\\\\late.blp", "a\\one.blp", "a\\two.blp" }, Scanner.ExtractPaths(System.Text.Encoding.ASCII.GetBytes(text)));
+        }
+
         const string Mdl = "Version {\n\tFormatVersion 800,\n}\nTextures 1 {\n\tBitmap {\n\t\tImage \"war3mapImported\\\\bark.blp\",\n\t}\n}\n";
 
         [Fact]

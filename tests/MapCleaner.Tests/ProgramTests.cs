@@ -41,6 +41,7 @@ namespace MapCleaner.Tests
             Assert.False(wl.Match("a\\btnfoo.tga"));
             Assert.True(wl.Match("any\\dir\\shadow.blp"));            // 只写文件名 = 任意目录
             Assert.Equal(4, Whitelist.Parse(wl.Text()).Count);        // 存盘再读不丢
+            Assert.True(Whitelist.Parse("UI\\Glues\\").Match("ui\\glues\\a.blp"));   // 目录末尾带分隔符
         }
 
         [Fact]

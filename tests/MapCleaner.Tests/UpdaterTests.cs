@@ -33,6 +33,8 @@ namespace MapCleaner.Tests
             var orig = File.ReadAllBytes(exe);
             var newer = orig.Concat(new byte[] { 1, 2, 3 }).ToArray();   // 尾部多几个字节照样能跑
             string o;
+            Assert.Equal(2, Prog.Run(exe, out o, "--更新自测", "http://update.example/update.txt", "--apply"));
+            Assert.Contains("明文 http 不安全", o);
             Assert.Equal(2, Prog.Run(exe, out o, "--更新自测", Source("1.0.8", newer, new string('0', 40)), "--apply"));
             Assert.Contains("SHA-1 不符", o);
             Assert.Equal(orig, File.ReadAllBytes(exe));

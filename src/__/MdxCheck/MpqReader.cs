@@ -305,6 +305,7 @@ namespace MdxCheck
                 return null;
             }
 
+            if ((flags & F_IMPLODE) != 0) { err = "PKWare Implode 压缩不支持"; return null; }
             if (csize == 0 || csize > (1u << 29)) { err = "块大小异常"; return null; }
             var raw = ReadAt(_base + pos, (int)csize);
             if (raw == null) { err = "读块失败"; return null; }
@@ -317,7 +318,7 @@ namespace MdxCheck
             if ((flags & F_SINGLE) != 0)
             {
                 if ((flags & F_ENCRYPTED) != 0) raw = DecryptBytes(raw, key);
-                if ((flags & F_COMPRESS) == 0) return Trim(raw, (int)fsize);
+                if ((flags & F_COMPRESS) == 0 || csize >= fsize) return Trim(raw, (int)fsize);   // 压不小的原样存放
                 if (raw.Length < 1) { err = "空块"; return null; }
                 if (maxBytes > 0 && fsize > (1u << 24)) { err = "单块过大，跳过扫描"; return null; }
                 var packed = new byte[raw.Length - 1];
@@ -355,10 +356,12 @@ namespace MdxCheck
                 var part = new byte[plen];
                 Buffer.BlockCopy(raw, (int)offs[i], part, 0, plen);
                 if ((flags & F_ENCRYPTED) != 0) part = DecryptBytes(part, key + i);
-                byte mask = part[0];
-                var body = new byte[plen - 1];
-                Buffer.BlockCopy(part, 1, body, 0, body.Length);
-                var chunk = Inflate(mask, body, (int)Math.Min((long)_sectorSize, fsize - ms.Length));
+                int want = (int)Math.Min((long)_sectorSize, fsize - ms.Length);
+                bool stored = plen >= want;                   // 压不小的扇区原样存放，没有压缩类型字节
+                byte mask = stored ? (byte)0 : part[0];
+                var body = new byte[stored ? plen : plen - 1];
+                Buffer.BlockCopy(part, stored ? 0 : 1, body, 0, body.Length);
+                var chunk = Inflate(mask, body, want);
                 if (chunk == null) { err = "扇区压缩类型 " + mask + " 不支持"; return null; }
                 ms.Write(chunk, 0, chunk.Length);
                 if (maxBytes > 0 && ms.Length >= maxBytes) break;
@@ -425,7 +428,7 @@ namespace MdxCheck
         }
 
         // MPQ 常量
-        private const uint F_EXISTS = 0x80000000u, F_COMPRESS = 0x00000200u, F_ENCRYPTED = 0x00010000u,
+        private const uint F_EXISTS = 0x80000000u, F_IMPLODE = 0x00000100u, F_COMPRESS = 0x00000200u, F_ENCRYPTED = 0x00010000u,
                            F_FIXKEY = 0x00020000u, F_SINGLE = 0x01000000u, FREE = 0xFFFFFFFFu;
         private const byte COMPRESS_ZLIB = 0x02;
     }

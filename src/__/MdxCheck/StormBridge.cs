@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace MdxCheck
 {
     /// <summary>
-    /// StormLib 插桩：自研读取器找不到 / 解不开的文件（PKWare、Huffman、bzip2 扇区，未压缩扇区，怪表）交给 StormLib 读。
+    /// StormLib 插桩：自研读取器找不到 / 解不开的文件（PKWare、Huffman、bzip2 扇区，怪表）交给 StormLib 读。
     /// 没有 stormlib.dll 时一律返回 null，不影响自研读取器。
     /// </summary>
     internal static class StormBridge

@@ -73,7 +73,7 @@ namespace MdxCheck
                             for (int i = 0; i < w * h; i++)
                             {
                                 byte v = b[amaskOff + i / 2];
-                                int a = (i % 2 == 0) ? (v >> 4) : (v & 0x0F);
+                                int a = (i % 2 == 0) ? (v & 0x0F) : (v >> 4);
                                 alpha[i] = (byte)(a * 17);
                             }
                         else
@@ -190,7 +190,10 @@ namespace MdxCheck
                 int n = Math.Min(bmp.Px.Length, dataLen);
                 Buffer.BlockCopy(b, dataOff, bmp.Px, 0, n);
                 for (int i = 3; i < bmp.Px.Length; i += 4)
+                {
+                    byte t = bmp.Px[i - 3]; bmp.Px[i - 3] = bmp.Px[i - 1]; bmp.Px[i - 1] = t;   // 文件里是 BGRA
                     if (bmp.Px[i] == 0) bmp.Px[i] = 255; // alpha 为 0 的像素按不透明处理
+                }
             }
             else if (type == 1)
             {
@@ -219,13 +222,13 @@ namespace MdxCheck
             col[0] = Rgb565(c0); col[1] = Rgb565(c1);
             if (alphaEnc == 0)
             {
-                col[2] = (c0 > c1) ? Mix(col[0], col[1], 1, 3) : Mix(col[0], col[1], 1, 2);
-                col[3] = (c0 > c1) ? Mix(col[0], col[1], 3, 1) : 0;
+                col[2] = (c0 > c1) ? Mix(col[0], col[1], 2, 1) : Mix(col[0], col[1], 1, 1);
+                col[3] = (c0 > c1) ? Mix(col[0], col[1], 1, 2) : 0;
             }
             else
             {
-                col[2] = Mix(col[0], col[1], 1, 3);
-                col[3] = Mix(col[0], col[1], 3, 1);
+                col[2] = Mix(col[0], col[1], 2, 1);
+                col[3] = Mix(col[0], col[1], 1, 2);
             }
             byte[] palb = new byte[16];
             for (int j = 0; j < 4; j++)

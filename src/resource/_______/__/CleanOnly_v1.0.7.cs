@@ -81,7 +81,7 @@ namespace MdxCheck
                         saved += new FileInfo(full).Length;
                         File.Delete(full);
                         removed++;
-                        files.Remove(name);
+                        files.Remove(key);
                     }
                     catch (Exception ex) { log("  删不掉：" + name + " → " + ex.Message); }
                 }
@@ -141,8 +141,9 @@ namespace MdxCheck
             try { psi.StandardOutputEncoding = Encoding.UTF8; psi.StandardErrorEncoding = Encoding.UTF8; } catch { }
             using (var p = Process.Start(psi))
             {
+                var seTask = p.StandardError.ReadToEndAsync();   // 两路同时读，免得一路写满管道卡死
                 var so = p.StandardOutput.ReadToEnd();
-                var se = p.StandardError.ReadToEnd();
+                var se = seTask.Result;
                 p.WaitForExit();
                 var tail = (so + " " + se).Trim();
                 if (tail.Length > 400) tail = tail.Substring(tail.Length - 400);

@@ -102,7 +102,7 @@ namespace MdxCheck
         public void Tally()
         {
             CountUsed = CountWeak = CountUnused = CountWhitelisted = CountUnnamed = 0;
-            CountFixed = 0;
+            CountFixed = CountEncrypted = 0;
             BytesUnused = 0;
             foreach (var a in Assets)
             {

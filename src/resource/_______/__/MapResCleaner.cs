@@ -21,7 +21,7 @@ namespace MdxCheck
             var low = s.ToLowerInvariant().Replace('/', '\\').TrimStart('\\');
             if (s.IndexOf('*') >= 0 || s.IndexOf('?') >= 0) { _globs.Add(low); Raw.Add(entry.Trim()); return; }
             if (HasAssetExt(low) || (low.IndexOf('.') > 0 && low.LastIndexOf('\\') < low.LastIndexOf('.'))) _files.Add(low);
-            else _dirs.Add(low);
+            else _dirs.Add(low.TrimEnd('\\'));
             Raw.Add(entry.Trim());
         }
 
