@@ -356,12 +356,11 @@ namespace MdxCheck
                 var part = new byte[plen];
                 Buffer.BlockCopy(raw, (int)offs[i], part, 0, plen);
                 if ((flags & F_ENCRYPTED) != 0) part = DecryptBytes(part, key + i);
+                byte mask = part[0];
+                var body = new byte[plen - 1];
+                Buffer.BlockCopy(part, 1, body, 0, body.Length);
                 int want = (int)Math.Min((long)_sectorSize, fsize - ms.Length);
-                bool stored = plen >= want;                   // 压不小的扇区原样存放，没有压缩类型字节
-                byte mask = stored ? (byte)0 : part[0];
-                var body = new byte[stored ? plen : plen - 1];
-                Buffer.BlockCopy(part, stored ? 0 : 1, body, 0, body.Length);
-                var chunk = Inflate(mask, body, want);
+                var chunk = plen >= want ? part : Inflate(mask, body, want);   // 压不小的扇区原样存放，没有压缩类型字节
                 if (chunk == null) { err = "扇区压缩类型 " + mask + " 不支持"; return null; }
                 ms.Write(chunk, 0, chunk.Length);
                 if (maxBytes > 0 && ms.Length >= maxBytes) break;
