@@ -11,12 +11,11 @@ namespace MdxCheck
     internal static class Program
     {
         [DllImport("kernel32.dll")] private static extern bool AttachConsole(int dwProcessId);
-        private static string err2;
 
         // 命令行输出直接按控制台输出代码页写，取不到时退回 Console.OutputEncoding。
         [DllImport("kernel32.dll")] private static extern int GetConsoleOutputCP();
 
-        private static System.IO.StreamWriter ConOut()
+        private static StreamWriter ConOut()
         {
             int cp = 0; try { cp = GetConsoleOutputCP(); } catch { }
             Encoding enc;
@@ -78,12 +77,12 @@ namespace MdxCheck
             Console.WriteLine("  --buildstock <索引.idx> [<游戏.mpq>…]     建/更新「游戏自带素材索引」（默认扫 E:\\Warcraft III Frozen Throne\\*.mpq）");
         }
 
-        private static void Dump(System.Windows.Forms.Control c, int depth)
+        private static void Dump(Control c, int depth)
         {
             string pad = new string(' ', depth * 2);
             Console.WriteLine("{0}{1} dock={2} bounds=({3},{4},{5}x{6}) text={7}", pad,
                 c.GetType().Name, c.Dock, c.Left, c.Top, c.Width, c.Height, (c.Text ?? "").Length > 18 ? (c.Text ?? "").Substring(0, 18) : (c.Text ?? ""));
-            foreach (System.Windows.Forms.Control x in c.Controls) Dump(x, depth + 1);
+            foreach (Control x in c.Controls) Dump(x, depth + 1);
         }
 
         /// <summary>取 --key 的值；只给 --key 不跟值 → ""；没给 → null。</summary>
@@ -118,8 +117,8 @@ namespace MdxCheck
             }
             catch (Exception ex)
             {
-                var logPath = System.IO.Path.Combine(Cfg.Dir, "last_error.txt");
-                try { System.IO.File.WriteAllText(logPath, DateTime.Now + "\r\n" + ex, new System.Text.UTF8Encoding(false)); } catch { }
+                var logPath = Path.Combine(Cfg.Dir, "last_error.txt");
+                try { File.WriteAllText(logPath, DateTime.Now + "\r\n" + ex, new UTF8Encoding(false)); } catch { }
                 MessageBox.Show("启动/运行出错：\r\n\r\n" + ex.Message + "\r\n\r\n详细信息已写入：\r\n" + logPath,
                     "地图资源清理器", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -162,7 +161,7 @@ namespace MdxCheck
         /// <summary>读游戏自带素材索引：显式路径参数 > 配置项 stock > {程序目录}\stock.idx；没有就返回 null（反查不启用）。</summary>
         internal static StockIndex LoadStock(string p)
         {
-            if (string.IsNullOrEmpty(p)) p = Cfg.Get("stock", System.IO.Path.Combine(Cfg.Dir, "stock.idx"));
+            if (string.IsNullOrEmpty(p)) p = Cfg.Get("stock", Path.Combine(Cfg.Dir, "stock.idx"));
             var s = StockIndex.Load(p);
             Console.WriteLine("游戏素材索引：" + p + (s == null ? "（没有，跳过无名块反查）" : "（" + s.Names + " 项）"));
             return s;
@@ -179,18 +178,18 @@ namespace MdxCheck
                 string[] names = { "war3.mpq", "War3x.mpq", "War3xLocal.mpq", "war3patch.mpq" };
                 foreach (string n in names)
                 {
-                    string p = System.IO.Path.Combine(@"E:\Warcraft III Frozen Throne", n);
-                    if (System.IO.File.Exists(p)) mpqs.Add(p);
+                    string p = Path.Combine(@"E:\Warcraft III Frozen Throne", n);
+                    if (File.Exists(p)) mpqs.Add(p);
                 }
                 foreach (string p in new[] { @"D:\Warcraft III\war3.mpq", @"E:\Warcraft III\war3.mpq" })
-                    if (System.IO.File.Exists(p)) mpqs.Add(p);
+                    if (File.Exists(p)) mpqs.Add(p);
             }
             if (mpqs.Count == 0) { Console.WriteLine("没找到游戏 mpq，请手动传路径"); return 1; }
             Console.WriteLine("建索引：" + mpqs.Count + " 个 mpq");
             var idx = new StockIndex();
             foreach (string m in mpqs) idx.AddArchive(m, s => Console.WriteLine("  " + s));
             idx.Save(outPath);
-            Console.WriteLine("完成 → " + outPath + "（" + idx.Names + " 项，" + (new System.IO.FileInfo(outPath).Length / 1024) + " KB）");
+            Console.WriteLine("完成 → " + outPath + "（" + idx.Names + " 项，" + (new FileInfo(outPath).Length / 1024) + " KB）");
             return 0;
         }
 
@@ -293,7 +292,7 @@ namespace MdxCheck
                     var byHash = new Dictionary<string, List<Asset>>(StringComparer.Ordinal);
                     foreach (var a in byLen)
                     {
-                        byte[] d = null; try { d = ar.Read(a.Name, out err2); } catch { }
+                        byte[] d = null; try { d = ar.Read(a.Name, out _); } catch { }
                         if (d == null) continue;
                         scanned += d.Length;
                         string h = StockIndex.Sha1(d);
@@ -333,7 +332,7 @@ namespace MdxCheck
             if (args.Length < 2) { Console.WriteLine("--clean 需要 <地图.w3x> [输出.w3x]（省略输出＝在源地图所在文件夹生成 _已清理副本.w3x，源图保留）"); return 2; }
             string map = args[1];
             string outp = args.Length >= 3 && !args[2].StartsWith("-") ? args[2] : Cleaner.CopyPathFor(map);   // 绝不默认覆盖源文件
-            if (string.Equals(System.IO.Path.GetFullPath(outp), System.IO.Path.GetFullPath(map), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Path.GetFullPath(outp), Path.GetFullPath(map), StringComparison.OrdinalIgnoreCase))
             { Console.WriteLine("[错误] 输出不能覆盖源地图（源图必须保留）；换个名字，或省略输出参数自动生成副本。"); return 2; }
             var wl = LoadWhitelist(Arg(args, "--whitelist", ""));
             var deleteNames = new List<string>();

@@ -1,6 +1,3 @@
-using System.IO;
-using System.IO.Compression;
-
 namespace MdxCheck
 {
     internal sealed class RefHit
