@@ -82,10 +82,9 @@ namespace MdxCheck
                     }
                 }
                 Img bmp = new Img(w, h);
-                int pi = p;
                 for (int i = 0; i < w * h; i++)
                 {
-                    int q = pi + idx[i] * 4;
+                    int q = p + idx[i] * 4;
                     bmp.Px[i * 4 + 0] = b[q + 2];
                     bmp.Px[i * 4 + 1] = b[q + 1];
                     bmp.Px[i * 4 + 2] = b[q + 0];

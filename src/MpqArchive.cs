@@ -112,8 +112,7 @@ namespace MdxCheck
                 if (hs < 32 || m._hashCount == 0 || m._hashCount > (1 << 22) || m._blockCount == 0 || m._blockCount > (1 << 22))
                     return Fail(m, "MPQ 头字段异常");
 
-                long declared = ss;
-                if (declared > size - m._base) return Fail(m, "包大小与文件不符（可能只拷了一半）");
+                if (ss > size - m._base) return Fail(m, "包大小与文件不符（可能只拷了一半）");
 
                 // —— 直接读出原始表，判断它有没有被加密 ——
                 // 对 hash 表和 block 表分别试“解密 / 不解密”，按“解出来像不像样”选得分最高的一套。
@@ -343,8 +342,8 @@ namespace MdxCheck
             if ((flags & F_ENCRYPTED) != 0) Decrypt(offs, key - 1);
 
             int outLen = (int)(fsize > int.MaxValue ? int.MaxValue : fsize);
-            int extraBits = maxBytes > 0 ? Math.Min(outLen, maxBytes + 64) : outLen;
-            var ms = new MemoryStream(extraBits);
+            int capacity = maxBytes > 0 ? Math.Min(outLen, maxBytes + 64) : outLen;
+            var ms = new MemoryStream(capacity);
             for (uint i = 0; i < nsec; i++)
             {
                 if (offs[i] > offs[i + 1] || offs[i + 1] > (uint)raw.Length)
@@ -425,8 +424,8 @@ namespace MdxCheck
         }
 
         // MPQ 常量
-        private const uint F_EXISTS = 0x80000000u, F_IMPLODE = 0x00000100u, F_COMPRESS = 0x00000200u, F_ENCRYPTED = 0x00010000u,
-                           F_FIXKEY = 0x00020000u, F_SINGLE = 0x01000000u, FREE = 0xFFFFFFFFu;
+        internal const uint F_EXISTS = 0x80000000u, F_IMPLODE = 0x00000100u, F_COMPRESS = 0x00000200u, F_ENCRYPTED = 0x00010000u,
+                            F_FIXKEY = 0x00020000u, F_SINGLE = 0x01000000u, FREE = 0xFFFFFFFFu;
         private const byte COMPRESS_ZLIB = 0x02;
     }
 }

@@ -118,19 +118,18 @@ namespace MdxCheck
                 if (named.Contains(blk))
                 {
                     // 同一块又对上一个候选 —— 挑大写字母多的那个当显示名
-                    Asset ex2;
-                    if (namedAssetByBlock.TryGetValue(blk, out ex2))
+                    Asset existing;
+                    if (namedAssetByBlock.TryGetValue(blk, out existing))
                     {
-                        if (UpCount(matched) > UpCount(ex2.Name))
+                        if (UpCount(matched) > UpCount(existing.Name))
                         {
-                            ex2.Name = matched;
-                            ex2.Norm = matched.ToLowerInvariant();
+                            existing.Name = matched;
+                            existing.Norm = matched.ToLowerInvariant();
                         }
                     }
                     continue;
                 }
-                var blkName = matched;
-                var ext = Path.GetExtension(blkName).ToLowerInvariant();
+                var ext = Path.GetExtension(matched).ToLowerInvariant();
                 // 不是资源扩展名：记下块号（不算无名块），但不当资源
                 if (!Whitelist.AssetExt.Contains(ext)) { named.Add(blk); continue; }
                 long sz;
@@ -141,8 +140,8 @@ namespace MdxCheck
                 bool tex = ext == ".blp" || ext == ".tga" || ext == ".dds";
                 var a = new Asset
                 {
-                    Name = blkName,
-                    Norm = blkName.ToLowerInvariant(),
+                    Name = matched,
+                    Norm = matched.ToLowerInvariant(),
                     Size = sz,
                     Block = blk,
                     IsModel = mdx,
@@ -171,7 +170,7 @@ namespace MdxCheck
                 uint fl;
                 if (!mpq.BlockInfo(i, out sz, out fl)) continue;
                 if (sz < 8) continue;
-                if ((fl & 0x00010000u) != 0)
+                if ((fl & MpqArchive.F_ENCRYPTED) != 0)
                 {
                     // 【加密块】：列出来让人看得见
                     encryptedCount++;
